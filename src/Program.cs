@@ -155,7 +155,6 @@ namespace Hand_Reader_Live_Auth
                 case CallBackState.CONNECTION_SUCCESSFUL:
                     try
                     {
-                        serverStream.WaitForConnection();
                         serverStream.EndWaitForConnection(state);
                     }
                     catch (IOException e)
@@ -299,9 +298,9 @@ namespace Hand_Reader_Live_Auth
                             break;
                         default:
                             Console.WriteLine("Unkonw data " + buffer);
-                            buffer = string.Empty;
                             break;
                     }
+                    buffer = string.Empty;
                     dataRceived = false;
                 }
             }
