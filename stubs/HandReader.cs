@@ -44,11 +44,8 @@ namespace Hand_Reader
     // The reader is a device this machine lacks: its status stays blank.
     public class ReaderManger
     {
-        public string ip;
-
         public ReaderManger(string ip)
         {
-            this.ip = ip;
         }
 
         public RSI_STATUS GetStatus()
