@@ -26,15 +26,15 @@ namespace Hand_Reader_Live_Auth.Tests
             {
                 File.WriteAllText(Path.Combine(folder, "devices.json"), devices);
             }
-            string stubs = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(stubs, "stubs")))
+            string root = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs")))
             {
-                stubs = Path.GetDirectoryName(stubs);
+                root = Path.GetDirectoryName(root);
             }
             ProcessStartInfo info = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true };
             info.ArgumentList.Add(typeof(Hand_Reader.Utils).Assembly.Location);
             args.ToList().ForEach(info.ArgumentList.Add);
-            info.Environment["PATH"] = Path.Combine(stubs, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
+            info.Environment["PATH"] = Path.Combine(root, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
             process = Process.Start(info);
             process.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
             process.BeginOutputReadLine();
