@@ -130,7 +130,7 @@ namespace Hand_Reader_Live_Auth
 
         private NamedPipeServerStream serverStream;
         string buffer = string.Empty;
-        private bool dataRceived;
+        private volatile bool dataRceived;
         private string NamedPipeName;
         string ip;
         string facility;
@@ -172,12 +172,15 @@ namespace Hand_Reader_Live_Auth
                     }
                 
                     byte[] len = new byte[1];
-                    IAsyncResult res = serverStream.BeginRead(len, 0, Math.Min(serverStream.InBufferSize, buffer.Length),
+                    IAsyncResult res = serverStream.BeginRead(len, 0, 0,
                         new AsyncCallback(PipeCallbacks), CallBackState.DATA_RECEIVED);
                     serverStream.EndRead(res);
                     break;
                 case CallBackState.DATA_RECEIVED:
-
+                    while (dataRceived)
+                    {
+                        Thread.Sleep(10);
+                    }
                     byte b = (byte)serverStream.ReadByte();
                     buffer = string.Empty;
                     while (b != 0xff && b != 0)
@@ -185,10 +188,10 @@ namespace Hand_Reader_Live_Auth
                         buffer += Char.ToString((char)b);
                         b = (byte)serverStream.ReadByte();
                     }
+                    dataRceived = true;
                     serverStream.Disconnect();
                     serverStream.BeginWaitForConnection(new AsyncCallback(PipeCallbacks),
                        CallBackState.CONNECTION_SUCCESSFUL);
-                    dataRceived = true;
                     break;
             } // End of Switch
         }

@@ -129,11 +129,11 @@ namespace Hand_Reader_Live_Auth.Tests
         {
             Start("[{'IP':'127.0.0.1','facility':'A','call_hold':300},{'IP':'127.0.0.2','facility':'B','call_hold':300}]");
             WaitFor(() => Count("APPROVE B 127.0.0.2") > 0);
+            Send("127.0.0.1", "Hello");
             Send("127.0.0.1", "Pause");
             WaitFor(() => Output().Contains("Recived Pause about scanner in IP 127.0.0.1"));
+            Assert.Contains("Unkonw data Hello", Output());
             int approvals = Count("APPROVE A 127.0.0.1");
-            Send("127.0.0.1", "Hello");
-            WaitFor(() => Output().Contains("Unkonw data Hello"));
             Send("127.0.0.2", "Pause");
             WaitFor(() => Output().Contains("Recived Pause about scanner in IP 127.0.0.2"));
             Thread.Sleep(1000);
