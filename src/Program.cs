@@ -157,18 +157,15 @@ namespace Hand_Reader_Live_Auth
                     {
                         serverStream.EndWaitForConnection(state);
                     }
-                    catch (IOException e)
+                    catch (IOException)
                     {
-                        if (e.Message == "The pipe is being closed.\r\n")
-                        {
-                            serverStream.Dispose();
-                            serverStream = null;
-                            serverStream = new NamedPipeServerStream(NamedPipeName,
-                                PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-                            serverStream.BeginWaitForConnection(new AsyncCallback(PipeCallbacks),
-                                CallBackState.CONNECTION_SUCCESSFUL);
-                            return;
-                        }
+                        serverStream.Dispose();
+                        serverStream = null;
+                        serverStream = new NamedPipeServerStream(NamedPipeName,
+                            PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                        serverStream.BeginWaitForConnection(new AsyncCallback(PipeCallbacks),
+                            CallBackState.CONNECTION_SUCCESSFUL);
+                        return;
                     }
                 
                     byte[] len = new byte[1];
