@@ -202,7 +202,11 @@ namespace Hand_Reader_Live_Auth
                 proccess.StartInfo.Arguments = command;
                 proccess.StartInfo.CreateNoWindow = true;
                 proccess.Start();
-                proccess.WaitForExit(120000); // 120 Seconds
+                if (!proccess.WaitForExit(120000)) // 120 Seconds
+                {
+                    proccess.Kill();
+                    return false;
+                }
                 int exitCode = proccess.ExitCode;
                 proccess.Close();
                 proccess.Dispose();

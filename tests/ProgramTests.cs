@@ -34,7 +34,7 @@ namespace Hand_Reader_Live_Auth.Tests
             ProcessStartInfo info = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true };
             info.ArgumentList.Add(typeof(Hand_Reader.Utils).Assembly.Location);
             args.ToList().ForEach(info.ArgumentList.Add);
-            info.Environment["PATH"] = Path.Combine(root, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
+            info.Environment["PATH"] = folder + ":" + Path.Combine(root, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
             process = Process.Start(info);
             process.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
             process.BeginOutputReadLine();
@@ -143,6 +143,19 @@ namespace Hand_Reader_Live_Auth.Tests
             Send("127.0.0.1", "KILL");
             Assert.True(process.WaitForExit(20000));
             Assert.Equal(0, process.ExitCode);
+        }
+
+        [Fact]
+        public void Ends_a_Hand_Reader_run_over_120_seconds_as_no_answer()
+        {
+            string helper = Path.Combine(folder, "Hand Reader");
+            File.WriteAllText(helper, "#!/bin/sh\necho $$ >> \"$0.pid\"\nexec sleep 300\n");
+            File.SetUnixFileMode(helper, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            Start("[{'IP':'127.0.0.4','facility':'A'}]");
+            string response = Path.Combine(folder, "Responses", "Response127.0.0.4.json");
+            WaitFor(() => File.Exists(response), 130);
+            Assert.Contains("\"NO ANSWER\"", File.ReadAllText(response));
+            WaitFor(() => !Directory.Exists("/proc/" + File.ReadLines(helper + ".pid").First()), 5);
         }
     }
 }
