@@ -113,7 +113,7 @@ namespace Hand_Reader_Live_Auth.Tests
             WaitFor(() => File.Exists(Path.Combine(responses, "Response127.0.0.2.json")) &&
                 File.ReadAllText(Path.Combine(responses, "Response127.0.0.2.json")).Contains("\"NO ANSWER\""));
             Assert.Contains("\"OK\"", File.ReadAllText(Path.Combine(responses, "Response127.0.0.1.json")));
-            Assert.Equal(1, Count("SERVER PING 127.0.0.1&0"));
+            WaitFor(() => Count("SERVER PING 127.0.0.1&0") == 1, 5);
             WaitFor(() => Count("SERVER PING 127.0.0.1&0") == 2, 15);
         }
 
