@@ -253,9 +253,7 @@ namespace Hand_Reader_Live_Auth
                 {
                     if (DateTime.Now.CompareTo(pingTime) > 0)
                     {
-                        DateTime tmp = pingTime;
-                        tmp = tmp.AddSeconds(10);
-                        pingTime = tmp;
+                        pingTime = pingTime.AddSeconds(10);
                         bool response = runFromPro(string.Format("SERVER PING {0}&{1}", this.ip, this.addres));
                         log.FillFeilds(connected, "DEVICE_STATUS", response == true ? "OK" : "NO ANSWER",
                             string.Format("{0}", timeOutCounter));
