@@ -232,7 +232,7 @@ namespace Hand_Reader_Live_Auth
                 serverStream = new NamedPipeServerStream(NamedPipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 serverStream.BeginWaitForConnection(new AsyncCallback(PipeCallbacks), CallBackState.CONNECTION_SUCCESSFUL);
             }
-            catch (InvalidOperationException e)
+            catch (InvalidOperationException)
             {
 
                 Console.WriteLine("Error fro device " + NamedPipeName);
@@ -241,11 +241,9 @@ namespace Hand_Reader_Live_Auth
             }
             catch (Exception e)
             {
-                {
-                    Console.WriteLine("Error fro device " + NamedPipeName);
-                    Console.WriteLine("Unlnoknown error while opennig pipe " + e.Message);
-                    Environment.Exit(-1);
-                }
+                Console.WriteLine("Error fro device " + NamedPipeName);
+                Console.WriteLine("Unlnoknown error while opennig pipe " + e.Message);
+                Environment.Exit(-1);
             }
             while (runThread)
             {
